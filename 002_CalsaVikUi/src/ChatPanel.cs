@@ -28,7 +28,7 @@ public sealed class ChatPanel : Panel
         BackColor = PlankTheme.Surface;
         Padding = new Padding(12, 8, 12, 12);
 
-        _send = PlankTheme.Button(labels.Send, PlankTheme.Magenta, primary: true);
+        _send = PlankTheme.Button(labels.Send, PlankTheme.Magenta, filled: true);
         _send.Height = 40;
         _send.MinWidth = 96;
         _send.AutoWidth = true;

@@ -326,6 +326,21 @@ public class PlankTextBox : Panel
     private readonly TextBox _inner;
     private bool _focused;
 
+    public PlankTextBox()
+    {
+        SetStyle(ControlStyles.AllPaintingInWmPaint |
+            ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw | ControlStyles.UserPaint, true);
+        Padding = new Padding(14, 0, 14, 0);
+        Accent = PlankTheme.Blue;
+        _inner = new TextBox { BorderStyle = BorderStyle.None, BackColor = PlankTheme.Surface, ForeColor = PlankTheme.Blue, Font = PlankTheme.Font(10f) };
+        _inner.GotFocus += Inner_GotFocus;
+        _inner.LostFocus += Inner_LostFocus;
+        _inner.TextChanged += Inner_TextChanged;
+        _inner.KeyDown += Inner_KeyDown;
+        Controls.Add(_inner);
+        LayoutInner();
+    }
+
     public override string Text
     {
         get => _inner.Text;

@@ -38,7 +38,7 @@ public sealed record SessionReady(string HostName, string Notice = "", int MaxSe
     /// <summary>Message sent to the controlling client once the host accepted access.</summary>
     public MsgWriter ToMessage()
     {
-        var writer = new MsgWriter(MsgType.SessionReady).Str(HostName);
+        var writer = new MsgWriter((byte)RelayOpcode.Ready).Str(HostName);
         // Notice and limit are written only when either is set, so a plain acceptance stays a
         // name-only message. The notice is written even when empty, because the reader takes it
         // before the seconds.

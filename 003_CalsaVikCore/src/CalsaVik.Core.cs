@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 
-using CalsaVik.Core.Keyboard;
 using CalsaVik.Core.Localization;
 
 namespace CalsaVik.Core;

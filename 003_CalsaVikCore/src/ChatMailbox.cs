@@ -64,6 +64,39 @@ public static class ChatMailbox
         return SealPlain(secret, bindingId, toHost, KindFormat, plain);
     }
 
+    /// <summary>
+    /// Opens an item sealed by <see cref="Seal"/> or <see cref="SealData"/> for the same binding and
+    /// direction; null for damaged bytes or bytes sealed with another secret.
+    /// </summary>
+    public static MailLetter? Open(string secret, string bindingId, bool toHost, byte[] sealedBytes)
+    {
+        if (sealedBytes.Length < 1 + NonceSize + TagSize) return null;
+        var format = sealedBytes[0];
+        if (format is not (Format or KindFormat)) return null;
+        var plain = new byte[sealedBytes.Length - 1 - NonceSize - TagSize];
+        try
+        {
+            using (var gcm = new AesGcm(Key(secret, bindingId), TagSize))
+            {
+                gcm.Decrypt(sealedBytes.AsSpan(1, NonceSize), sealedBytes.AsSpan(1 + NonceSize + TagSize),
+                    sealedBytes.AsSpan(1 + NonceSize, TagSize), plain, Aad(bindingId, toHost));
+            }
+            // The body repeats the format as its first byte.
+            var body = new MsgReader(plain);
+            if (body.Opcode != format) return null;
+            var id = new Guid(body.Raw(16));
+            var sent = DateTimeOffset.FromUnixTimeMilliseconds(body.Long());
+            if (format == Format) return new MailLetter(id, sent, ChatText.Clean(body.Str()));
+            var kind = (MailKind)body.Byte();
+            return new MailLetter(id, sent, string.Empty, kind, RelayProtocol.ReadBlob(body, MaxSealed));
+        }
+        catch (Exception e) when (e is CryptographicException or EndOfStreamException or InvalidDataException
+            or ArgumentException)
+        {
+            return null;
+        }
+    }
+
     private static byte[] SealPlain(string secret, string bindingId, bool toHost, byte format, byte[] plain)
     {
         // Layout: [format 1][nonce 12][tag 16][ciphertext]. GCM ciphertext has the plain length,

@@ -128,7 +128,7 @@ public sealed class FileReceiver : IDisposable
             return;
         }
 
-        Emit(LogSeverity.Transfer,
+        Emit(LogSeverity.Info,
             L.T("core.files.receiving", ("name", Path.GetFileName(name))));
         lock (_incoming)
         {
@@ -226,7 +226,7 @@ public sealed class FileReceiver : IDisposable
             // file can be renamed.
             await incoming.Stream.DisposeAsync().ConfigureAwait(false);
             File.Move(incoming.FinalPath + PartialSuffix, incoming.FinalPath);
-            Emit(LogSeverity.Transfer,
+            Emit(LogSeverity.Info,
                 L.T("core.files.received", ("name", Path.GetFileName(incoming.FinalPath))));
 
             ProgressChanged?.Invoke(
@@ -289,7 +289,7 @@ public sealed class FileReceiver : IDisposable
     private async Task FailAsync(int id, string name, string message, string peerMessage,
                                  CancellationToken ct)
     {
-        Emit(LogSeverity.Warn, L.T("core.files.failed", ("name", name), ("error", message)));
+        Emit(LogSeverity.Warning, L.T("core.files.failed", ("name", name), ("error", message)));
         ProgressChanged?.Invoke(
             new TransferProgress(id, name, 0, 0, TransferState.Errore, message),
             null);

@@ -134,10 +134,9 @@ public sealed class MailboxClient : IDisposable
                 wait = false;
             }
             catch (RelayException relayError) when (
-                relayError.Error == RelayError.Rejected
-                || relayError.Error == RelayError.Expired
-                || relayError.Error == RelayError.SignInRequired
-                || relayError.Error == RelayError.Violation)
+                relayError.Error == RelayError.Unauthorized
+                || relayError.Error == RelayError.LoginRequired
+                || relayError.Error == RelayError.License)
             {
                 // Handlers run synchronously on this loop, before the long wait starts.
                 Refused?.Invoke(relayError);
@@ -258,7 +257,7 @@ public sealed class MailboxClient : IDisposable
             MsgWriter sender;
             try
             {
-                sender = RelayProtocol.Blob(new MsgWriter((byte)RelayOpcode.ChatSend).Int(tag).Str(bindingId), sealedBytes);
+                sender = RelayProtocol.Blob(new MsgWriter((byte)RelayOpcode.ChatPost).Int(tag).Str(bindingId), sealedBytes);
                 if (transient)
                 {
                     // The flag is appended only when set, so non-transient frames end right after
@@ -306,7 +305,7 @@ public sealed class MailboxClient : IDisposable
         _profiles[tag] = answer;
         try
         {
-            await WriteAsync(stream, new MsgWriter((byte)RelayOpcode.HostProfileRequest).Int(tag).Str(sessionId).Bool(refresh), ct).ConfigureAwait(false);
+            await WriteAsync(stream, new MsgWriter((byte)RelayOpcode.HostInfoRequest).Int(tag).Str(sessionId).Bool(refresh), ct).ConfigureAwait(false);
             var json = await answer.Task.WaitAsync(TimeSpan.FromSeconds(20), ct).ConfigureAwait(false);
             return HostJson.Deserialize<HostProfile>(json);
         }
@@ -327,7 +326,7 @@ public sealed class MailboxClient : IDisposable
         var stream = Volatile.Read(ref _stream);
         if (stream is null)
         {
-            return (WakeStatus.Offline, 0);
+            return (WakeStatus.Unavailable, 0);
         }
 
         var tag = Interlocked.Increment(ref _tag);
@@ -340,7 +339,7 @@ public sealed class MailboxClient : IDisposable
         }
         catch (Exception error) when (error is IOException or ObjectDisposedException or System.Net.Sockets.SocketException or TimeoutException)
         {
-            return (WakeStatus.Offline, 0);
+            return (WakeStatus.Unavailable, 0);
         }
         finally
         {
@@ -363,7 +362,7 @@ public sealed class MailboxClient : IDisposable
         _pending[tag] = answer;
         try
         {
-            await WriteAsync(stream, new MsgWriter((byte)RelayOpcode.HostOrgUpdate)
+            await WriteAsync(stream, new MsgWriter((byte)RelayOpcode.OrgUpdate)
                 .Int(tag).Str(sessionId)
                 .Str(cleaned.Company).Str(cleaned.Site).Str(cleaned.Department).Str(cleaned.DeviceType), ct).ConfigureAwait(false);
             return await answer.Task.WaitAsync(TimeSpan.FromSeconds(20), ct).ConfigureAwait(false);
@@ -393,9 +392,9 @@ public sealed class MailboxClient : IDisposable
 
     private async Task ServeAsync(IReadOnlyList<string> ids, string token, CancellationToken ct)
     {
-        await using var tunnel = await RelayTunnel.OpenAsync(endpoint, ct).ConfigureAwait(false);
+        using var tunnel = await RelayTunnel.OpenAsync(endpoint, ct).ConfigureAwait(false);
 
-        var hello = new MsgWriter((byte)RelayOpcode.MailboxOpen)
+        var hello = new MsgWriter((byte)RelayOpcode.Mailbox)
             .Byte(2)
             .Str(token)
             .Int(ids.Count);
@@ -573,7 +572,7 @@ public sealed class MailboxClient : IDisposable
 
         foreach (var waiting in _wakes.Values)
         {
-            waiting.TrySetResult((WakeStatus.Offline, 0));
+            waiting.TrySetResult((WakeStatus.Unavailable, 0));
         }
 
         if (changed)

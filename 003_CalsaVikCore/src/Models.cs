@@ -10,12 +10,12 @@ public sealed record TransferChannel(
     MsgType Start, MsgType Chunk, MsgType End, MsgType Cancel, MsgType Progress, MsgType Done)
 {
     public static readonly TransferChannel Upload = new(
-        MsgType.FileUploadStart, MsgType.FileUploadChunk, MsgType.FileUploadEnd, MsgType.FileUploadCancel,
-        MsgType.FileUploadProgress, MsgType.FileUploadDone);
+        MsgType.FileStart, MsgType.FileChunk, MsgType.FileEnd, MsgType.FileCancel,
+        MsgType.FileProgress, MsgType.FileDone);
 
     public static readonly TransferChannel Download = new(
-        MsgType.FileDownloadStart, MsgType.FileDownloadChunk, MsgType.FileDownloadEnd, MsgType.FileDownloadCancel,
-        MsgType.FileDownloadProgress, MsgType.FileDownloadDone);
+        MsgType.DownloadStart, MsgType.DownloadChunk, MsgType.DownloadEnd, MsgType.DownloadCancel,
+        MsgType.DownloadProgress, MsgType.DownloadDone);
 
     /// <summary>
     /// Progress and Done return false.

@@ -30,7 +30,7 @@ public static class RelayConfig {
         // A blank variable, or one holding only colons, falls through to the embedded address.
         return TryParseEnvironment(Settings.Read(EnvironmentVariable), out RelayEndpoint configured)
             ? configured
-            : (Embedded ?? new RelayEndpoint(string.Empty, 443, tls: true));
+            : (Embedded ?? new RelayEndpoint(string.Empty, 443, UseTls: true));
     }
 
     /// <summary>
@@ -64,7 +64,7 @@ public static class RelayConfig {
     private static bool TryParseEnvironment(string? value, out RelayEndpoint endpoint) {
         // The out value needs a value on every path; this matches the address-less fallback in
         // Load.
-        endpoint = new RelayEndpoint(string.Empty, 443, tls: true);
+        endpoint = new RelayEndpoint(string.Empty, 443, UseTls: true);
 
         if (string.IsNullOrWhiteSpace(value)) { return false; }
 

@@ -59,7 +59,7 @@ public sealed class RelayControlConnection : IDisposable
             await RelayProtocol.SendAsync(
                 tunnel.Stream,
                 RelayProtocol.Bindings(
-                        new MsgWriter((byte)RelayOpcode.RegisterHost).Byte(ProtocolVersion)
+                        new MsgWriter((byte)RelayOpcode.Register).Byte(ProtocolVersion)
                             .Str(identityToken ?? string.Empty).Str(machineName).Str(ticket),
                         bindings)
                     .Str(AppUpdate.VersionText).Int(15),
@@ -68,7 +68,7 @@ public sealed class RelayControlConnection : IDisposable
             // RelayException.
             MsgReader reply = await ReadOrThrowAsync(tunnel.Stream, ct).ConfigureAwait(false);
             ThrowIfError(reply);
-            if (reply.Opcode != (byte)RelayOpcode.HostRegistered) throw new InvalidDataException(L.T("client.relay.unexpected_reply"));
+            if (reply.Opcode != (byte)RelayOpcode.Assigned) throw new InvalidDataException(L.T("client.relay.unexpected_reply"));
             // The reply holds the session id, then an identity token. The stored IdentityToken is
             // the relay's, not the one passed in.
             return new RelayControlConnection(tunnel, reply.Str(), reply.Str());
@@ -153,7 +153,7 @@ public sealed class RelayControlConnection : IDisposable
         try
         {
             await RelayProtocol.SendAsync(
-                tunnel.Stream, new MsgWriter((byte)RelayOpcode.JoinViewer).Byte(ProtocolVersion).Str(ticket), ct).ConfigureAwait(false);
+                tunnel.Stream, new MsgWriter((byte)RelayOpcode.Join).Byte(ProtocolVersion).Str(ticket), ct).ConfigureAwait(false);
             // Returns as soon as the join is sent, without reading a reply. The caller reads the
             // relay's answer from the tunnel.
             return tunnel;
@@ -189,7 +189,7 @@ public sealed class RelayControlConnection : IDisposable
         var tunnel = await RelayTunnel.OpenAsync(endpoint, ct).ConfigureAwait(false);
         try
         {
-            var join = new MsgWriter((byte)RelayOpcode.JoinHost).Byte(ProtocolVersion).Str(sessionId);
+            var join = new MsgWriter((byte)RelayOpcode.Connect).Byte(ProtocolVersion).Str(sessionId);
             bool bound = access is not null;
             bool commands = mode != SessionMode.Screen;
             // The attended-access grant rides as two trailing strings.
@@ -208,7 +208,7 @@ public sealed class RelayControlConnection : IDisposable
                 timeout.CancelAfter(TimeSpan.FromSeconds(35));
                 reply = await ReadOrThrowAsync(tunnel.Stream, timeout.Token).ConfigureAwait(false);
                 ThrowIfError(reply);
-                if (reply.Opcode != (byte)RelayOpcode.SessionReady) throw new InvalidDataException(L.T("client.relay.unexpected_reply"));
+                if (reply.Opcode != (byte)RelayOpcode.Ready) throw new InvalidDataException(L.T("client.relay.unexpected_reply"));
                 return (tunnel, SessionReady.Read(reply));
             }
         }
@@ -226,7 +226,7 @@ public sealed class RelayControlConnection : IDisposable
         // Nothing is opened or sent for an empty id list or an unconfigured endpoint.
         if (sessionIds.Count == 0 || !endpoint.IsConfigured) return Array.Empty<HostPresence>();
         using var tunnel = await RelayTunnel.OpenAsync(endpoint, ct).ConfigureAwait(false);
-        var query = new MsgWriter((byte)RelayOpcode.PresenceQuery).Byte(ProtocolVersion);
+        var query = new MsgWriter((byte)RelayOpcode.Presence).Byte(ProtocolVersion);
         // At most 50 ids go in one query, and the written count matches the truncated array. Ids
         // past the 50th are absent from the result.
         var ids = sessionIds.Take(50).ToArray();
@@ -239,7 +239,7 @@ public sealed class RelayControlConnection : IDisposable
         ThrowIfError(reply);
         // An unexpected reply opcode returns an empty list, which looks the same as no hosts
         // known.
-        if (reply.Opcode != (byte)RelayOpcode.PresenceReply) return Array.Empty<HostPresence>();
+        if (reply.Opcode != (byte)RelayOpcode.PresenceResult) return Array.Empty<HostPresence>();
         int count = reply.Int();
         var result = new List<HostPresence>(count);
         // Each entry is read in order: session id, online flag, name.

@@ -78,7 +78,7 @@ public static class RelayProtocol
     }
 
     public static Task SendErrorAsync(Stream stream, RelayError error, string message, CancellationToken ct)
-        => SendAsync(stream, new MsgWriter(MsgType.ControlError).Byte((byte)error).Str(message), ct);
+        => SendAsync(stream, new MsgWriter((byte)RelayOpcode.Error).Byte((byte)error).Str(message), ct);
 
     /// <summary>
     /// Reads one message; returns null when the connection is closed cleanly.

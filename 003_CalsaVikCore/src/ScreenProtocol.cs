@@ -150,6 +150,8 @@ public enum PreviewRefusal : byte
     /// </summary>
     Disabled = 1,
     NotCapturable = 2,
+    /// <summary>An image was captured but is larger than a letter can carry.</summary>
+    Captured = 3,
 }
 
 public enum CaptureProblem

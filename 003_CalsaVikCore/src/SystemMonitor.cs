@@ -110,7 +110,7 @@ public sealed class SystemMonitor
             // Denied.
             process.Kill();
             // Waits at most 5 s; a process still running after that reports ExitFailed.
-            return process.WaitForExit(5000) ? ProcessEndOutcome.Ended : ProcessEndOutcome.ExitFailed;
+            return process.WaitForExit(5000) ? ProcessEndOutcome.Ended : ProcessEndOutcome.Failed;
         }
         catch (System.ComponentModel.Win32Exception) { return ProcessEndOutcome.Denied; }
         catch (InvalidOperationException) { return ProcessEndOutcome.NotFound; }

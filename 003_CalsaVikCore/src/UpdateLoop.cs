@@ -51,7 +51,7 @@ public sealed class UpdateLoop
 	private string _product;
 
 	/// <summary>The delay before the first check.</summary>
-	public TimeSpan FirstCheck { get; init; }
+	public TimeSpan FirstCheck { get; set; }
 
 	/// <summary>The steady-state interval between checks.</summary>
 	public TimeSpan Interval { get; init; }

@@ -124,6 +124,7 @@ public sealed class ViewerConnection : IDisposable
             timeout.CancelAfter(TimeSpan.FromSeconds(60));
             var channel = await SecureChannel.ConnectAsync(
                 tunnel.Stream, secret, timeout.Token).ConfigureAwait(false);
+            RecentHosts.Remember(sessionId, relay.Host);
             return new ViewerConnection(
                 tunnel, channel, sessionId, ready, readyUtc, relay.Host,
                 access is { BindingId.Length: > 0 }, mode);
@@ -321,20 +322,20 @@ public sealed class ViewerConnection : IDisposable
         Post(new MsgWriter(MsgType.MouseButton).Byte(button).Bool(down));
 
     public void SendWheel(int delta, bool horizontal) =>
-        Post(new MsgWriter(MsgType.Wheel).Int(delta).Bool(horizontal));
+        Post(new MsgWriter(MsgType.MouseWheel).Int(delta).Bool(horizontal));
 
     public void SendKey(int virtualKey, int scanCode, bool extended, bool down) =>
-        Post(new MsgWriter(MsgType.Key).Int(virtualKey).Int(scanCode).Bool(extended).Bool(down));
+        Post(new MsgWriter(MsgType.KeyEvent).Int(virtualKey).Int(scanCode).Bool(extended).Bool(down));
 
-    public void SendReleaseAll() => Post(new MsgWriter(MsgType.ReleaseAll));
+    public void SendReleaseAll() => Post(new MsgWriter(MsgType.ReleaseAllKeys));
 
     public void SendQuality(CaptureProfile profile) =>
-        Post(new MsgWriter(MsgType.Quality).Int(profile.ScalePercent).Int(profile.JpegQuality).Int(profile.Fps));
+        Post(new MsgWriter(MsgType.SetQuality).Int(profile.ScalePercent).Int(profile.JpegQuality).Int(profile.Fps));
 
     public void SendBye(string reason) => Post(new MsgWriter(MsgType.Bye).Str(reason));
 
     public void SendIdentity(ViewerIdentity identity) =>
-        Post(new MsgWriter(MsgType.ViewerIdentity).Str(identity.UserId).Str(identity.Name));
+        Post(new MsgWriter(MsgType.ViewerHello).Str(identity.UserId).Str(identity.Name));
 
     public void SendInstallRequest() => Post(new MsgWriter(MsgType.InstallRequest));
 
@@ -369,7 +370,7 @@ public sealed class ViewerConnection : IDisposable
 
     public void CancelCommand(int id) => Post(new MsgWriter(MsgType.CommandCancel).Int(id));
 
-    public void SendSecureAttention() => Post(new MsgWriter(MsgType.SasRequest));
+    public void SendSecureAttention() => Post(new MsgWriter(MsgType.SecureAttention));
 
     public void SendFiles(IEnumerable<string> paths) => _files.Enqueue(paths);
 

@@ -103,7 +103,7 @@ internal sealed class HostUpdates
     private Task<bool> AskSystemAsync(UpdateOffer offer, CancellationToken ct)
     {
         var started = Installation.RunUpdateTask();
-        Emit(LogSeverity.Notice, started
+        Emit(LogSeverity.Info, started
             ? L.T("host.update.handed_to_windows", ("version", offer.VersionText))
             : L.T("host.update.windows_within_hour", ("version", offer.VersionText)));
 
@@ -117,7 +117,7 @@ internal sealed class HostUpdates
         if (!SelfUpdate.CanReplace(exe))
         {
             // The file can't be replaced from here; say so and stop.
-            Emit(LogSeverity.Problem, L.T("host.update.cannot_replace", ("version", offer.VersionText)));
+            Emit(LogSeverity.Warning, L.T("host.update.cannot_replace", ("version", offer.VersionText)));
             return true;
         }
 

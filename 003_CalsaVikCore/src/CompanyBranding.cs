@@ -1,0 +1,38 @@
+using System.Text.Json;
+using System.Text.RegularExpressions;
+
+namespace CalsaVik.Core;
+
+/// <summary>
+/// An operator's company look for the host's window: its name, three colours as #RRGGBB and an
+/// optional logo (base64 PNG or JPEG). Served by the relay as JSON (BrandingResult).
+/// </summary>
+public sealed record CompanyBranding(string Company, string Primary, string Accent, string Background, string? Logo = null)
+{
+    /// <summary>The product's own colours, used where no branding applies.</summary>
+    public static readonly CompanyBranding Default = new(string.Empty, "#2D2E83", "#E71D73", "#FFFFFF");
+
+    /// <summary>Longest logo accepted, in base64 characters.</summary>
+    public const int MaxLogo = 256 * 1024;
+
+    private static readonly Regex Colour = new("^#[0-9A-Fa-f]{6}$");
+
+    /// <summary>True when every colour is #RRGGBB and the logo, if any, is within its limit.</summary>
+    public bool IsValid() =>
+        Colour.IsMatch(Primary ?? string.Empty) && Colour.IsMatch(Accent ?? string.Empty)
+        && Colour.IsMatch(Background ?? string.Empty) && (Logo is null || Logo.Length <= MaxLogo);
+
+    public string ToJson() => JsonSerializer.Serialize(this, HostJson.Options);
+
+    /// <summary>The branding in the JSON, or null for empty, malformed or invalid JSON.</summary>
+    public static CompanyBranding? Parse(string? json)
+    {
+        if (string.IsNullOrWhiteSpace(json)) return null;
+        try
+        {
+            var branding = JsonSerializer.Deserialize<CompanyBranding>(json, HostJson.Options);
+            return branding is not null && branding.IsValid() ? branding : null;
+        }
+        catch (JsonException) { return null; }
+    }
+}
