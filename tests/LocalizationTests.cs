@@ -21,13 +21,33 @@ public class LocalizationTests
     {
         var keys = UsedKeys().ToList();
         Assert.True(keys.Count > 100);
-        foreach (var lang in new[] { Lang.It, Lang.En })
+        foreach (var lang in Langs.All)
         {
-            var missing = keys.Where(k => k.Plural
-                    ? L.T(lang, k.Key + ".other") == k.Key + ".other" || L.T(lang, k.Key + ".one") == k.Key + ".one"
-                    : L.T(lang, k.Key) == k.Key)
-                .Select(k => k.Key).ToList();
+            // Read the shipped file itself: L.T would hide a missing key behind the English text.
+            using var reader = new StreamReader(typeof(L).Assembly.GetManifestResourceStream($"lang.{Langs.Code(lang)}.txt")!);
+            var shipped = reader.ReadToEnd().Split('\n').Where(line => !line.TrimStart().StartsWith('#') && line.Contains('='))
+                .Select(line => line[..line.IndexOf('=')].Trim()).ToHashSet();
+            string[] forms = lang == Lang.Ru ? ["one", "few", "many"] : ["one", "other"];
+            var missing = keys.SelectMany(k => k.Plural ? forms.Select(form => k.Key + "." + form) : [k.Key])
+                .Where(key => !shipped.Contains(key)).ToList();
             Assert.True(missing.Count == 0, $"{lang}: {string.Join(", ", missing)}");
+        }
+    }
+
+    [Fact]
+    public void RussianPluralPicksOneFewMany()
+    {
+        var saved = CurrentLang.Value;
+        CurrentLang.Value = Lang.Ru;
+        try
+        {
+            Assert.Equal(
+                ["Повтор через 1 секунду.", "Повтор через 3 секунды.", "Повтор через 5 секунд.", "Повтор через 21 секунду."],
+                new[] { 1, 3, 5, 21 }.Select(n => L.Plural("core.agent.retry", n)));
+        }
+        finally
+        {
+            CurrentLang.Value = saved;
         }
     }
 }
