@@ -275,8 +275,10 @@ public sealed class HostServer(Func<IScreenCapturer> capturers, IInputInjector i
                     case MsgType.CommandCancel:
                         {
                             var id = reader.Int();
-                            lock (_commandLock)
-                                if (id == _commandId) _command?.Cancel();
+                            CancellationTokenSource? running;
+                            lock (_commandLock) running = id == _commandId ? _command : null;
+                            // The command may end and release its source meanwhile.
+                            try { running?.Cancel(); } catch (ObjectDisposedException) { }
                             break;
                         }
                     case MsgType.SecureAttention:
