@@ -12,8 +12,8 @@ public sealed record CompanyBranding(string Company, string Primary, string Acce
     /// <summary>The product's own colours, used where no branding applies.</summary>
     public static readonly CompanyBranding Default = new(string.Empty, "#2D2E83", "#E71D73", "#FFFFFF");
 
-    /// <summary>Longest logo accepted, in base64 characters.</summary>
-    public const int MaxLogo = 256 * 1024;
+    /// <summary>Longest logo accepted, in base64 characters, so a branding fits one relay frame.</summary>
+    public const int MaxLogo = 24 * 1024;
 
     private static readonly Regex Colour = new("^#[0-9A-Fa-f]{6}$");
 
