@@ -139,6 +139,38 @@ public sealed class RelayTests : IAsyncLifetime
         Assert.Equal(new WakeOrder("target", "00-11-22-33-44-55", "127.0.0.255"), await order.Task.WaitAsync(_ct.Token));
     }
 
+    [Fact]
+    public async Task UpdateIsOfferedVerifiedAndSwapped()
+    {
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        using var other = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var publicKey = Convert.ToBase64String(key.ExportSubjectPublicKeyInfo());
+        var product = AppUpdate.Product("host");
+        byte[] build = "build 1.0.1"u8.ToArray();
+        Directory.CreateDirectory(Path.Combine(_data, "releases"));
+        File.WriteAllBytes(Path.Combine(_data, "releases", "host.exe"), build);
+        void Publish(ECDsa signer) => File.WriteAllText(Path.Combine(_data, "releases", SignedRelease.FileName), SignedRelease.Sign(
+            new UpdateManifest("1.0.1", DateTimeOffset.UtcNow, [new UpdateFile(product, "host.exe", build.Length, Convert.ToHexString(SHA256.HashData(build)))]),
+            signer).ToJson());
+
+        Publish(key);
+        Assert.Null(await UpdateClient.CheckAsync(_relay, product, new Version(1, 0, 1), publicKey, _ct.Token));
+        var offer = await UpdateClient.CheckAsync(_relay, product, new Version(1, 0, 0), publicKey, _ct.Token);
+        Assert.Equal("1.0.1", offer?.VersionText);
+        // The running program's file is swapped for the verified download.
+        var executable = Path.Combine(_data, "CalsaVik.Host.exe");
+        File.WriteAllText(executable, "build 1.0.0");
+        await SelfUpdate.ApplyAsync(_relay, offer!, executable, _ct.Token);
+        Assert.Equal(build, File.ReadAllBytes(executable));
+        var unknown = offer! with { File = offer.File with { Sha256 = new string('0', 64) } };
+        var refused = await Assert.ThrowsAsync<RelayException>(() => UpdateClient.DownloadAsync(_relay, unknown, executable + ".x", _ct.Token));
+        Assert.Equal(RelayError.BadRequest, refused.Error);
+
+        // A release signed with another key is refused.
+        Publish(other);
+        await Assert.ThrowsAsync<UpdateException>(() => UpdateClient.CheckAsync(_relay, product, new Version(1, 0, 0), publicKey, _ct.Token));
+    }
+
     /// <summary>A host speaking through its control connection alone, bound to <see cref="Bound"/>, that sends <paramref name="inventory"/> when asked.</summary>
     private async Task<RelayControlConnection> RegisterAsync(string name, HostInventory inventory)
     {
