@@ -9,9 +9,9 @@ public class LocalizationTests
 
     /// <summary>Every key the code passes to L.T or L.Plural, read from the sources of all four parts.</summary>
     private static IEnumerable<(string Key, bool Plural)> UsedKeys() =>
-        Directory.EnumerateFiles(Root, "*.cs", SearchOption.AllDirectories)
-            .Where(path => !path.Contains($"{Path.DirectorySeparatorChar}obj{Path.DirectorySeparatorChar}")
-                           && !path.Contains($"{Path.DirectorySeparatorChar}tests{Path.DirectorySeparatorChar}"))
+        Directory.EnumerateDirectories(Root).Where(folder => Path.GetFileName(folder) is not ("out" or "tests" or ".git"))
+            .SelectMany(folder => Directory.EnumerateFiles(folder, "*.cs", SearchOption.AllDirectories))
+            .Where(path => !path.Contains($"{Path.DirectorySeparatorChar}obj{Path.DirectorySeparatorChar}"))
             .SelectMany(path => Regex.Matches(File.ReadAllText(path), @"L\.(T|Plural)\((?:[^""()]*?,\s*)?""([a-z0-9_.]+)""")
                 .Select(match => (match.Groups[2].Value, match.Groups[1].Value == "Plural")))
             .Distinct();

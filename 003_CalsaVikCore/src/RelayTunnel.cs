@@ -27,7 +27,7 @@ public sealed class RelayTunnel : IDisposable
         _client.Dispose();
     }
 
-    internal static async Task<RelayTunnel> OpenAsync(RelayEndpoint endpoint, CancellationToken ct)
+    public static async Task<RelayTunnel> OpenAsync(RelayEndpoint endpoint, CancellationToken ct)
     {
         if (!endpoint.IsConfigured) throw new InvalidOperationException(L.T("client.relay.not_configured"));
         var client = new TcpClient { NoDelay = true };
