@@ -73,6 +73,7 @@ public sealed class MainForm : Form
             HostBindingStore.Add([new PendingBinding(bound.BindingId, bound.UserId, bound.Name, bound.Secret)]);
             _relay.RefreshRegistration(); // announce the new pairing
         };
+        _server.SessionId = () => _relay.SessionId ?? string.Empty;
         _updates = new HostUpdates(_endpoint, installed);
         ApplyProviders();
 
