@@ -57,7 +57,11 @@ viewer.ListingReceived += listing => listings.Writer.TryWrite(listing);
 viewer.ChatReceived += entry => { Console.WriteLine($"chat from {entry.From}: {entry.Text}"); chat.TrySetResult(entry); };
 viewer.SystemSnapshotReceived += value => snapshot.TrySetResult(value);
 viewer.BindGranted += value => grant.TrySetResult(value);
-viewer.InstallStatusReceived += (state, text) => { Console.WriteLine($"install: {state} {text}"); install.TrySetResult(state); };
+viewer.InstallStatusReceived += (state, text) =>
+{
+    Console.WriteLine($"install: {state} {text}");
+    if (state != InstallState.WaitingForUser) install.TrySetResult(state);
+};
 viewer.Closed += reason => Console.WriteLine($"closed: {reason}");
 viewer.Start();
 
@@ -114,8 +118,9 @@ var binding = await Within(grant.Task);
 Console.WriteLine($"bound: binding {binding.BindingId} for {binding.HostName} ({binding.SessionId})");
 
 viewer.SendInstallRequest();
-await Task.WhenAny(install.Task, Task.Delay(TimeSpan.FromSeconds(5), ct));
-if (!install.Task.IsCompleted) Console.WriteLine("install: no status in 5 s");
+// The install waits for the person at the machine; its outcome ends the wait.
+await Task.WhenAny(install.Task, Task.Delay(TimeSpan.FromSeconds(60), ct));
+if (!install.Task.IsCompleted) Console.WriteLine("install: no outcome in 60 s");
 viewer.Dispose();
 
 // Commands session, bound with the grant: no PIN and no consent dialog.
