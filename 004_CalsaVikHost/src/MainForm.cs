@@ -74,6 +74,14 @@ public sealed class MainForm : Form
             _relay.RefreshRegistration(); // announce the new pairing
         };
         _server.SessionId = () => _relay.SessionId ?? string.Empty;
+        _server.SecureAttention = () =>
+        {
+            try { SystemSession.SendSecureAttention(asUser: !_agentMode); }
+            catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException or System.Runtime.InteropServices.ExternalException)
+            {
+                OnUi(() => AddLine(new LogLine(LogSeverity.Warning, L.T("host.main.sas_unavailable"))));
+            }
+        };
         _updates = new HostUpdates(_endpoint, installed);
         ApplyProviders();
 
