@@ -74,13 +74,14 @@ public sealed class MainForm : Form
             _relay.RefreshRegistration(); // announce the new pairing
         };
         _server.SessionId = () => _relay.SessionId ?? string.Empty;
+        /* Only LocalSystem may send Ctrl+Alt+Del by default: the agent the service starts does; the
+           copy a person starts says it cannot. */
         _server.SecureAttention = () =>
         {
-            try { SystemSession.SendSecureAttention(asUser: !_agentMode); }
-            catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException or System.Runtime.InteropServices.ExternalException)
-            {
+            if (_agentMode)
+                SystemSession.SendSecureAttention();
+            else
                 OnUi(() => AddLine(new LogLine(LogSeverity.Warning, L.T("host.main.sas_unavailable"))));
-            }
         };
         _updates = new HostUpdates(_endpoint, installed);
         ApplyProviders();
