@@ -153,13 +153,23 @@ mailbox.Directory += (part, cards) =>
 mailbox.Received += item =>
 {
     var letter = ChatMailbox.Open(binding.Secret, item.BindingId, toHost: false, item.Sealed);
-    Console.WriteLine($"letter from the host: {letter?.Text ?? "(unreadable)"}");
+    if (letter is { Kind: MailKind.Preview, Data: { } image })
+    {
+        File.WriteAllBytes(Path.Combine(output, "preview.jpg"), image);
+        Console.WriteLine($"preview: {image.Length} bytes, preview.jpg");
+    }
+    else if (letter is { Kind: MailKind.PreviewUnavailable, Data: [var reason] })
+        Console.WriteLine($"preview: {(PreviewRefusal)reason}");
+    else
+        Console.WriteLine($"letter from the host: {letter?.Text ?? "(unreadable)"}");
 };
 using var mailStop = CancellationTokenSource.CreateLinkedTokenSource(ct);
 var running = mailbox.RunAsync(mailStop.Token);
 await Within(opened.Task);
 var letterSent = ChatMailbox.Seal(binding.Secret, binding.BindingId, toHost: true, "Lettera dall'esempio");
 Console.WriteLine($"letter: {await mailbox.PostAsync(binding.BindingId, letterSent, ct)}");
+var previewAsked = ChatMailbox.SealData(binding.Secret, binding.BindingId, toHost: true, MailKind.PreviewRequest, []);
+Console.WriteLine($"preview request: {await mailbox.PostAsync(binding.BindingId, previewAsked, ct)}");
 await Task.WhenAny(directory.Task, Task.Delay(TimeSpan.FromSeconds(5), ct));
 var profile = await mailbox.RequestProfileAsync(sessionId, refresh: true, ct);
 Console.WriteLine(profile is null
