@@ -25,14 +25,6 @@ public sealed record CompanyBranding(string Company, string Primary, string Acce
     public string ToJson() => JsonSerializer.Serialize(this, HostJson.Options);
 
     /// <summary>The branding in the JSON, or null for empty, malformed or invalid JSON.</summary>
-    public static CompanyBranding? Parse(string? json)
-    {
-        if (string.IsNullOrWhiteSpace(json)) return null;
-        try
-        {
-            var branding = JsonSerializer.Deserialize<CompanyBranding>(json, HostJson.Options);
-            return branding is not null && branding.IsValid() ? branding : null;
-        }
-        catch (JsonException) { return null; }
-    }
+    public static CompanyBranding? Parse(string? json) =>
+        HostJson.Deserialize<CompanyBranding>(json ?? string.Empty) is { } branding && branding.IsValid() ? branding : null;
 }
