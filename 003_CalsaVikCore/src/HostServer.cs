@@ -68,7 +68,7 @@ public sealed class HostServer(Func<IScreenCapturer> capturers, IInputInjector i
         Session[] sessions;
         lock (_sessions) sessions = [.. _sessions];
         foreach (var session in sessions)
-            session.Post(new MsgWriter(MsgType.ChatMessage).Str(Environment.UserName).Str(text));
+            session.Post(new MsgWriter(MsgType.ChatMessage).Str(MachineInfo.UserName).Str(text));
         return sessions.Length > 0;
     }
 
