@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using CalsaVik.Core;
+using CalsaVik.Core.Localization;
 
 namespace CalsaVik.Tests;
 
@@ -136,7 +137,7 @@ public class HostServerTests
                 Consent = (_, _) => Task.FromResult(true),
                 UploadFolder = folder.FullName,
             };
-            await using var viewer = await Viewer.StartAsync(server, new SessionPeer("10.0.0.9", Mode: SessionMode.Commands));
+            await using var viewer = await Viewer.StartAsync(server, new SessionPeer("10.0.0.9", ViewerLang: Lang.De, Mode: SessionMode.Commands));
             await viewer.ConnectAsync();
             await viewer.NextAsync(MsgType.HostHello);
 
@@ -158,8 +159,12 @@ public class HostServerTests
             var snapshot = SystemSnapshot.ReadFrom(await viewer.NextAsync(MsgType.SystemSnapshot));
             Assert.NotEmpty(snapshot.Processes);
 
+            // No cmd here: the shell fails to start, and the viewer reads why in its own language.
             await viewer.SendAsync(new MsgWriter(MsgType.CommandRun).Int(3).Byte((byte)CommandShell.Cmd).Str("echo ok").Int(5));
-            Assert.Equal(3, (await viewer.NextAsync(MsgType.CommandExit)).Int());
+            var exit = await viewer.NextAsync(MsgType.CommandExit);
+            Assert.Equal((3, CommandOutcome.FailedToStart), (exit.Int(), (CommandOutcome)exit.Byte()));
+            exit.Int(); exit.Long(); exit.Bool();
+            Assert.StartsWith(L.T(Lang.De, "core.command.failed_to_start", ("error", "")), exit.Str());
         }
         finally
         {

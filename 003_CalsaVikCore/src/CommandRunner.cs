@@ -31,14 +31,15 @@ public static class CommandRunner
     /// <summary>
     /// Runs the command and returns how it ended. <paramref name="output"/> receives each piece of
     /// output with true for the error stream. An empty command is refused; a shell that cannot start
-    /// is FailedToStart; the timeout and <paramref name="ct"/> end the process tree.
+    /// is FailedToStart; the timeout and <paramref name="ct"/> end the process tree. The result's
+    /// message is in <paramref name="lang"/>, the viewer's language.
     /// </summary>
     public static async Task<CommandResult> RunAsync(
-        int id, CommandShell shell, string text, TimeSpan timeout, Func<bool, string, Task> output, CancellationToken ct)
+        int id, CommandShell shell, string text, TimeSpan timeout, Func<bool, string, Task> output, Lang lang, CancellationToken ct)
     {
         var command = Normalize(text);
         if (command.Length == 0)
-            return new CommandResult(id, CommandOutcome.Refused, -1, TimeSpan.Zero, false, L.T("core.command.empty"));
+            return new CommandResult(id, CommandOutcome.Refused, -1, TimeSpan.Zero, false, L.T(lang, "core.command.empty"));
         if (timeout <= TimeSpan.Zero || timeout > MaxTimeout) timeout = MaxTimeout;
 
         var clock = Stopwatch.StartNew();
@@ -50,7 +51,7 @@ public static class CommandRunner
         catch (Exception e) when (e is Win32Exception or InvalidOperationException or PlatformNotSupportedException)
         {
             return new CommandResult(id, CommandOutcome.FailedToStart, -1, clock.Elapsed, false,
-                L.T("core.command.failed_to_start", ("error", e.Message)));
+                L.T(lang, "core.command.failed_to_start", ("error", e.Message)));
         }
         process.StandardInput.Close();
 
@@ -97,8 +98,8 @@ public static class CommandRunner
         await pumps.ConfigureAwait(false);
         var message = outcome switch
         {
-            CommandOutcome.TimedOut => L.T("core.command.timed_out", ("seconds", (int)timeout.TotalSeconds)),
-            CommandOutcome.Cancelled => L.T("core.command.cancelled"),
+            CommandOutcome.TimedOut => L.T(lang, "core.command.timed_out", ("seconds", (int)timeout.TotalSeconds)),
+            CommandOutcome.Cancelled => L.T(lang, "core.command.cancelled"),
             _ => string.Empty,
         };
         return new CommandResult(id, outcome, process.ExitCode, clock.Elapsed, truncated, message);

@@ -440,7 +440,7 @@ public sealed class HostServer(Func<IScreenCapturer> capturers, IInputInjector i
                 {
                     var result = await CommandRunner.RunAsync(id, shell, text, TimeSpan.FromSeconds(seconds),
                         (error, output) => channel.SendAsync(new MsgWriter(MsgType.CommandOutput).Int(id).Bool(error).Str(output), _end.Token),
-                        cancel.Token).ConfigureAwait(false);
+                        Lang, cancel.Token).ConfigureAwait(false);
                     await channel.SendAsync(Exit(result), _end.Token).ConfigureAwait(false);
                 }
                 finally
