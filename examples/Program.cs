@@ -186,7 +186,8 @@ return 0;
 
 static TaskCompletionSource<T> Signal<T>() => new(TaskCreationOptions.RunContinuationsAsynchronously);
 
-static Task<T> Within<T>(Task<T> task) => task.WaitAsync(TimeSpan.FromSeconds(30));
+// Long enough for the person at the host to answer the consent dialog, which waits 45 s.
+static Task<T> Within<T>(Task<T> task) => task.WaitAsync(TimeSpan.FromSeconds(60));
 
 // Publishes a release the way the relay serves it: release.json plus the file its manifest names.
 static void Sign(string releases, string file, string version, string keyFile)
