@@ -12,15 +12,12 @@ public sealed record CompanyBranding(string Company, string Primary, string Acce
     /// <summary>The product's own colours, used where no branding applies.</summary>
     public static readonly CompanyBranding Default = new(string.Empty, "#2D2E83", "#E71D73", "#FFFFFF");
 
-    /// <summary>Longest logo accepted, in base64 characters, so a branding fits one relay frame.</summary>
-    public const int MaxLogo = 24 * 1024;
-
     private static readonly Regex Colour = new("^#[0-9A-Fa-f]{6}$");
 
-    /// <summary>True when every colour is #RRGGBB and the logo, if any, is within its limit.</summary>
+    /// <summary>True when every colour is #RRGGBB.</summary>
     public bool IsValid() =>
         Colour.IsMatch(Primary ?? string.Empty) && Colour.IsMatch(Accent ?? string.Empty)
-        && Colour.IsMatch(Background ?? string.Empty) && (Logo is null || Logo.Length <= MaxLogo);
+        && Colour.IsMatch(Background ?? string.Empty);
 
     public string ToJson() => JsonSerializer.Serialize(this, HostJson.Options);
 
