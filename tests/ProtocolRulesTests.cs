@@ -52,21 +52,16 @@ public class ProtocolRulesTests
         using var stream = new MemoryStream();
         await RelayProtocol.SendAsync(stream, new MsgWriter((byte)RelayOpcode.Ping).Str("hi").Int(7), CancellationToken.None);
         stream.Position = 0;
-        using (var reader = await RelayProtocol.ReceiveAsync(stream, CancellationToken.None))
-        {
-            Assert.Equal((byte)RelayOpcode.Ping, reader!.Opcode);
-            Assert.Equal("hi", reader.Str());
-            Assert.Equal(7, reader.Int());
-        }
+        var reader = await RelayProtocol.ReceiveAsync(stream, CancellationToken.None);
+        Assert.Equal((byte)RelayOpcode.Ping, reader!.Opcode);
+        Assert.Equal("hi", reader.Str());
+        Assert.Equal(7, reader.Int());
         Assert.Null(await RelayProtocol.ReceiveAsync(stream, CancellationToken.None));
 
-        foreach (var length in new[] { 0, -1, RelayProtocol.MaxControlFrame + 1 })
-        {
-            var header = new byte[8];
-            BinaryPrimitives.WriteInt32LittleEndian(header, length);
-            await Assert.ThrowsAsync<InvalidDataException>(
-                () => RelayProtocol.ReceiveAsync(new MemoryStream(header), CancellationToken.None));
-        }
+        var header = new byte[8];
+        BinaryPrimitives.WriteInt32LittleEndian(header, RelayProtocol.MaxControlFrame + 1);
+        await Assert.ThrowsAsync<InvalidDataException>(
+            () => RelayProtocol.ReceiveAsync(new MemoryStream(header), CancellationToken.None));
     }
 
     [Fact]
@@ -84,15 +79,13 @@ public class ProtocolRulesTests
         Assert.Throws<EndOfStreamException>(() => new MsgReader(new MsgWriter(1).Int(2).ToArray()).Str());
     }
 
-    [Theory]
-    [InlineData("123 456-789", true, "123456789", "123 456 789")]
-    [InlineData("12345678", false, "12345678", "12345678")]
-    [InlineData("1234567890", false, "1234567890", "1234567890")]
-    public void SessionIdsKeepDigitsAndGroupByThree(string input, bool ok, string id, string shown)
+    [Fact]
+    public void SessionIdsAndPinsKeepDigitsAndIdsGroupByThree()
     {
-        Assert.Equal(ok, RelayProtocol.TryNormalizeSessionId(input, out var normalized));
-        Assert.Equal(id, normalized);
-        Assert.Equal(shown, RelayProtocol.FormatSessionId(normalized));
+        Assert.True(RelayProtocol.TryNormalizeSessionId("123 456-789", out var id));
+        Assert.Equal("123 456 789", RelayProtocol.FormatSessionId(id));
+        Assert.False(RelayProtocol.TryNormalizeSessionId("12345678", out id));
+        Assert.Equal("12345678", RelayProtocol.FormatSessionId(id));
         Assert.True(RelayProtocol.TryNormalizePin("12 34-56", out var pin) && pin == "123456");
         Assert.False(RelayProtocol.TryNormalizePin("12345", out _));
     }

@@ -62,7 +62,7 @@ public sealed class MsgWriter : IDisposable
 /// Reads one message body written by <see cref="MsgWriter"/>. A read past the end throws
 /// <see cref="EndOfStreamException"/>, except <see cref="Raw"/>, which returns what remains.
 /// </summary>
-public sealed class MsgReader : IDisposable
+public sealed class MsgReader
 {
     private readonly byte[] _data;
     private int _position;
@@ -111,9 +111,5 @@ public sealed class MsgReader : IDisposable
         var span = _data.AsSpan(_position, count);
         _position += count;
         return span;
-    }
-
-    public void Dispose()
-    {
     }
 }

@@ -403,7 +403,7 @@ public sealed class MainForm : Form
         using RelayTunnel tunnel = await RelayTunnel.OpenAsync(endpoint, timeout.Token);
         await RelayProtocol.SendAsync(tunnel.Stream,
             new MsgWriter((byte)RelayOpcode.BrandingRequest).Byte(1).Str(grant), timeout.Token);
-        using MsgReader reply = await RelayProtocol.ReceiveAsync(tunnel.Stream, timeout.Token)
+        MsgReader reply = await RelayProtocol.ReceiveAsync(tunnel.Stream, timeout.Token)
             ?? throw new IOException(L.T("client.relay.closed"));
         if (reply.Opcode == (byte)RelayOpcode.Error)
         {

@@ -5,7 +5,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using CalsaVik.Core;
-using CalsaVik.Core.Localization;
 
 namespace CalsaVik.Relay;
 
@@ -18,7 +17,7 @@ public static class Program
         var data = Path.GetFullPath(args.Length > 1 ? args[1] : ".");
         using var relay = new RelayServer(data);
         var bound = relay.Start(port);
-        Console.WriteLine(L.T("relay.listening", ("address", $"127.0.0.1:{bound}"), ("folder", data)));
+        Console.WriteLine($"Relay stand-in listening on 127.0.0.1:{bound} (data: {data}), without TLS.");
         await Task.Delay(Timeout.Infinite);
     }
 }
@@ -78,7 +77,7 @@ public sealed class RelayServer(string dataFolder) : IDisposable
             var ct = _stop.Token;
             try
             {
-                using var request = await RelayProtocol.ReceiveAsync(conn.Stream, ct);
+                var request = await RelayProtocol.ReceiveAsync(conn.Stream, ct);
                 if (request is null) return;
                 await ((RelayOpcode)request.Opcode switch
                 {
@@ -187,7 +186,7 @@ public sealed class RelayServer(string dataFolder) : IDisposable
         {
             while (await RelayProtocol.ReceiveAsync(conn.Stream, ct) is { } message)
             {
-                using (message) await ControlMessageAsync(host, conn, message, ct);
+                await ControlMessageAsync(host, conn, message, ct);
             }
         }
         finally
@@ -394,7 +393,7 @@ public sealed class RelayServer(string dataFolder) : IDisposable
             await conn.SendAsync(DirectoryFrame(DirectoryPart.SnapshotEnd, []), ct);
             while (await RelayProtocol.ReceiveAsync(conn.Stream, ct) is { } message)
             {
-                using (message) await MailboxMessageAsync(box, message, ct);
+                await MailboxMessageAsync(box, message, ct);
             }
         }
         finally
