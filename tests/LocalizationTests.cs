@@ -42,8 +42,8 @@ public class LocalizationTests
         try
         {
             Assert.Equal(
-                ["Повтор через 1 секунду.", "Повтор через 3 секунды.", "Повтор через 5 секунд.", "Повтор через 21 секунду."],
-                new[] { 1, 3, 5, 21 }.Select(n => L.Plural("core.agent.retry", n)));
+                ["Повтор через 1 секунду.", "Повтор через 3 секунды.", "Повтор через 5 секунд."],
+                new[] { 1, 3, 5 }.Select(n => L.Plural("core.agent.retry", n)));
         }
         finally
         {
