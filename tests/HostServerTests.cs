@@ -155,6 +155,14 @@ public class HostServerTests
             listing.Str(); listing.Str();
             Assert.Equal(("", 1, "nota.txt"), (listing.Str(), listing.Int(), listing.Str()));
 
+            // A download cancelled while its window is full and no acknowledgement comes still ends.
+            var big = Path.Combine(folder.FullName, "grande.bin");
+            File.WriteAllBytes(big, new byte[2 << 20]);
+            await viewer.SendAsync(new MsgWriter(MsgType.DownloadRequest).Str(big));
+            for (var i = 0; i < 16; i++) await viewer.NextAsync(MsgType.DownloadChunk);
+            await viewer.SendAsync(new MsgWriter(MsgType.DownloadCancel).Int(0));
+            await viewer.NextAsync(MsgType.DownloadCancel);
+
             await viewer.SendAsync(new MsgWriter(MsgType.SystemRequest));
             var snapshot = SystemSnapshot.ReadFrom(await viewer.NextAsync(MsgType.SystemSnapshot));
             Assert.NotEmpty(snapshot.Processes);

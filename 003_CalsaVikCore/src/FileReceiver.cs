@@ -233,9 +233,6 @@ public sealed class FileReceiver : IDisposable
                 new TransferProgress(id, Path.GetFileName(incoming.FinalPath),
                     incoming.Size, incoming.Received, TransferState.Completato, null),
                 null);
-            await _send(
-                new MsgWriter(_channel.Done).Int(id).Bool(true).Str(incoming.FinalPath).ToArray(),
-                ct).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -252,7 +249,13 @@ public sealed class FileReceiver : IDisposable
             catch (Exception sendEx) when (sendEx is IOException or ObjectDisposedException)
             {
             }
+            return;
         }
+
+        // Sent once the file has its final name, so a link lost here fails no completed transfer.
+        await _send(
+            new MsgWriter(_channel.Done).Int(id).Bool(true).Str(incoming.FinalPath).ToArray(),
+            ct).ConfigureAwait(false);
     }
 
     private void Abort(int id, string reason)

@@ -122,8 +122,19 @@ public sealed class FileSender : IDisposable
 
     private async Task ProcessQueueAsync(CancellationToken ct)
     {
-        while (!ct.IsCancellationRequested && _queue.TryDequeue(out var path))
+        while (!ct.IsCancellationRequested)
         {
+            // Taken under the lock Enqueue checks the worker with, so a worker that finds the
+            // queue empty is gone before a new path can be left to it.
+            string? path;
+            lock (_sync)
+            {
+                if (!_queue.TryDequeue(out path))
+                {
+                    _worker = null;
+                    return;
+                }
+            }
             try
             {
                 await SendFileAsync(path, ct).ConfigureAwait(false);
@@ -212,11 +223,12 @@ public sealed class FileSender : IDisposable
                 rate.Eta(info.Length - sent));
 
             // Ech ila ghlèbt l-òkra, u-nkhallèw l-ilan iwokkalèw mrètten.
-            while (sent - Volatile.Read(ref _confirmedBytes) >= WindowBytes && !ct.IsCancellationRequested)
+            while (sent - Volatile.Read(ref _confirmedBytes) >= WindowBytes && !ct.IsCancellationRequested
+                   && !Volatile.Read(ref _cancelCurrent))
             {
                 // With a 1 MiB window and 64 KiB chunks, at most 16 chunks (1,048,576 / 65,536) go
                 // out without an acknowledgement. Each wait times out after 30 seconds and the
-                // condition is checked again instead of blocking forever.
+                // condition is checked again instead of blocking forever; a cancel ends the wait.
                 await _acknowledged.WaitAsync(TimeSpan.FromSeconds(30), ct).ConfigureAwait(false);
             }
         }

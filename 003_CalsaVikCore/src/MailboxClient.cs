@@ -35,6 +35,7 @@ public sealed class MailboxClient : IDisposable
     private Stream? _stream;
     private IReadOnlySet<string> _accepted = new HashSet<string>(StringComparer.Ordinal);
     private int _tag;
+    private volatile bool _disposed;
 
     /// Gli id del proprio mazzo vengono letti a ogni (ri)connessione
     /// e solo in quel momento.
@@ -87,7 +88,7 @@ public sealed class MailboxClient : IDisposable
         // Backoff is in seconds. It doubles after each waited retry and caps at 60: 2, 4, 8, 16,
         // 32, 60, 60.
         var backoff = 2;
-        while (!ct.IsCancellationRequested)
+        while (!ct.IsCancellationRequested && !_disposed)
         {
             // Senza nessun mazzo attivo non c'è niente da tenere aperto:
             // si aspetta senza passare per il relay. Il mazzo si legge a
@@ -110,6 +111,8 @@ public sealed class MailboxClient : IDisposable
                 using (_sync.EnterScope())
                 {
                     _current = connection;
+                    // Disposed while the token was fetched: Reconnect found no connection to cancel.
+                    if (_disposed) connection.Cancel();
                 }
 
                 var opened = DateTime.UtcNow;
@@ -598,5 +601,10 @@ public sealed class MailboxClient : IDisposable
         throw new RelayException(code, RelayProtocol.DescribeError(code, message.Str()));
     }
 
-    public void Dispose() => Reconnect();
+    /// <summary>Stops the run loop: the wake-up that Reconnect sends finds it disposed.</summary>
+    public void Dispose()
+    {
+        _disposed = true;
+        Reconnect();
+    }
 }

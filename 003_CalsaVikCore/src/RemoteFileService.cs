@@ -148,11 +148,12 @@ public sealed class RemoteFileService : IDisposable
             {
                 if (!file.Attributes.HasFlag(FileAttributes.Hidden))
                 {
-                    entries.Add(new RemoteEntry(file.Name, file.FullName, false, file.Length, file.LastWriteTime));
+                    // Checked before adding, as folders may have filled the cap already.
                     if (entries.Count >= MaxEntries)
                     {
                         break;
                     }
+                    entries.Add(new RemoteEntry(file.Name, file.FullName, false, file.Length, file.LastWriteTime));
                 }
             }
             Emit(LogSeverity.Info, L.T("core.files.browsing", ("path", directory.FullName)));

@@ -103,6 +103,8 @@ public sealed class UpdateLoop
 			if (_paused) { wait = TimeSpan.FromMinutes(1); continue; }
 			using var work = CancellationTokenSource.CreateLinkedTokenSource(ct);
 			_work = work;
+			// A pause set after the check above found no source to cancel.
+			if (_paused) work.Cancel();
 			Interlocked.Exchange(ref _lastCheck, Environment.TickCount64);
 			// Cancellation from ct ends the loop. Other cancellations, such as a pause or a
 			// timeout, retry after 2 minutes.
