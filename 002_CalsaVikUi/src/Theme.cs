@@ -439,6 +439,8 @@ public class PlankHeader : Panel
     /// Horizontal space kept for the logo; the subtitle never extends left of it.
     /// </summary>
     private const int LogoRight = 150;
+    /// <summary>The name shown in place of the logo when none could be loaded.</summary>
+    private Label? _name;
 
     [System.ComponentModel.DesignerSerializationVisibility(
         System.ComponentModel.DesignerSerializationVisibility.Hidden)]
@@ -458,7 +460,7 @@ public class PlankHeader : Panel
         // The header owns this clone and disposes it in RefreshBrand or Dispose.
         Image? logo = PlankTheme.BrandLogo();
         if (logo is not null) { _logo.Image = logo; Controls.Add(_logo); }
-        else Controls.Add(new Label
+        else Controls.Add(_name = new Label
         {
             Text = "CalsaVik!",
             Font = PlankTheme.Font(17, FontStyle.Bold),
@@ -481,6 +483,13 @@ public class PlankHeader : Panel
     {
         Image? previous = _logo.Image;
         _logo.Image = PlankTheme.BrandLogo();
+        // A header built without an image shows its name while no logo is at hand.
+        if (_name is not null)
+        {
+            if (_logo.Parent is null) Controls.Add(_logo);
+            _logo.Visible = _logo.Image is not null;
+            _name.Visible = _logo.Image is null;
+        }
         // Disposed after the swap so the PictureBox never holds a disposed image.
         previous?.Dispose();
     }
