@@ -34,7 +34,11 @@ internal static class HostBindingStore
         => Machine ? Microsoft.Win32.Registry.LocalMachine : Microsoft.Win32.Registry.CurrentUser;
     private static string FilePath => Path.Combine(Folder, "host-bindings.json");
 
-    public static IReadOnlyList<StoredBinding> Load()
+    /// <param name="forUpdate">
+    ///     Add and Remove write back what they read, so a file they cannot read throws rather than
+    ///     reading as empty and being overwritten.
+    /// </param>
+    public static IReadOnlyList<StoredBinding> Load(bool forUpdate = false)
     {
         try
         {
@@ -42,7 +46,7 @@ internal static class HostBindingStore
                 ? JsonSerializer.Deserialize<List<StoredBinding>>(File.ReadAllText(FilePath), Options) ?? []
                 : [];
         }
-        catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is JsonException || !forUpdate && ex is IOException or UnauthorizedAccessException)
         {
             /* A corrupt file must not stop the host from starting; bindings can
                always be re-paired, while startup has one less failure mode. */
@@ -80,7 +84,7 @@ internal static class HostBindingStore
 
     public static void Add(IEnumerable<PendingBinding> add)
     {
-        List<StoredBinding> bindings = Load().ToList();
+        List<StoredBinding> bindings = Load(forUpdate: true).ToList();
         foreach (PendingBinding pending in add)
         {
             /* One current binding per operator: the newest link replaces the
@@ -98,7 +102,7 @@ internal static class HostBindingStore
 
     public static void Remove(string bindingId)
     {
-        List<StoredBinding> bindings = Load().ToList();
+        List<StoredBinding> bindings = Load(forUpdate: true).ToList();
         bindings.RemoveAll(b => string.Equals(b.BindingId, bindingId, StringComparison.Ordinal));
         Save(bindings);
     }

@@ -64,6 +64,9 @@ namespace CalsaVik.Host
 
             lock (_sync)
             {
+                /* Read again under the lock: StopAgent may have stopped the agent meanwhile. */
+                if (_stopping)
+                    return;
                 bool running = _agent is { HasExited: false };
                 if (running && _agentSession == session)
                     return;
