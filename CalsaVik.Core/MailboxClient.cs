@@ -19,7 +19,7 @@ public sealed class MailboxClient : IDisposable
     public event Action<RelayException>? Refused;
     public event Action<DirectoryPart, IReadOnlyList<HostCard>>? Directory;
 
-    public TimeSpan KeepAlive { get; init; } = TimeSpan.FromSeconds(45);
+    public TimeSpan KeepAlive { get; init; } = TimeSpan.FromSeconds(RelayProtocol.KeepAliveSeconds);
     public bool IsConnected => Volatile.Read(ref _stream) is not null;
 
     private const int MaxBackoffSeconds = 60;
@@ -398,7 +398,7 @@ public sealed class MailboxClient : IDisposable
         using var tunnel = await RelayTunnel.OpenAsync(endpoint, ct).ConfigureAwait(false);
 
         var hello = new MsgWriter((byte)RelayOpcode.Mailbox)
-            .Byte(2)
+            .Byte(RelayProtocol.Version)
             .Str(token)
             .Int(ids.Count);
         foreach (var binding in ids)

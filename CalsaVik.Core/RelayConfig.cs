@@ -30,7 +30,7 @@ public static class RelayConfig {
         // A blank variable, or one holding only colons, falls through to the embedded address.
         return TryParseEnvironment(Settings.Read(EnvironmentVariable), out RelayEndpoint configured)
             ? configured
-            : (Embedded ?? new RelayEndpoint(string.Empty, 443, UseTls: true));
+            : (Embedded ?? new RelayEndpoint(string.Empty, RelayProtocol.DefaultPort, UseTls: true));
     }
 
     /// <summary>
@@ -48,7 +48,7 @@ public static class RelayConfig {
             return null;
         }
         int port = values.TryGetValue("CalsaVik.RelayPort", out string? rawPort)
-            && int.TryParse(rawPort, out int parsed) ? parsed : 443;
+            && int.TryParse(rawPort, out int parsed) ? parsed : RelayProtocol.DefaultPort;
         // TLS stays on unless the value is "false" in any case; an empty or other value keeps it.
         bool tls = !values.TryGetValue("CalsaVik.RelayTls", out string? rawTls)
             || !string.Equals(rawTls, "false", StringComparison.OrdinalIgnoreCase);
@@ -64,7 +64,7 @@ public static class RelayConfig {
     private static bool TryParseEnvironment(string? value, out RelayEndpoint endpoint) {
         // The out value needs a value on every path; this matches the address-less fallback in
         // Load.
-        endpoint = new RelayEndpoint(string.Empty, 443, UseTls: true);
+        endpoint = new RelayEndpoint(string.Empty, RelayProtocol.DefaultPort, UseTls: true);
 
         if (string.IsNullOrWhiteSpace(value)) { return false; }
 
@@ -73,7 +73,7 @@ public static class RelayConfig {
 
         // Empty fields are dropped before indexing, so "host::notls" reads "notls" as the port,
         // falls back to 443 and keeps TLS.
-        int port = fields.Length > 1 && int.TryParse(fields[1], out int parsed) ? parsed : 443;
+        int port = fields.Length > 1 && int.TryParse(fields[1], out int parsed) ? parsed : RelayProtocol.DefaultPort;
         // For example, "host:8443:notls" gives port 8443 without TLS.
         bool tls = fields.Length <= 2 || !fields[2].Equals("notls", StringComparison.OrdinalIgnoreCase);
 

@@ -14,7 +14,7 @@ public sealed class RelayControlConnection : IDisposable
     /// Sent right after the opcode in RegisterHost, JoinViewer, JoinHost and PresenceQuery. Frames
     /// on an open control connection (Metrics, Inventory, ChatPost, Ping) carry no version.
     /// </summary>
-    private const byte ProtocolVersion = 2;
+    private const byte ProtocolVersion = RelayProtocol.Version;
 
     private readonly RelayTunnel _tunnel;
     private readonly System.Threading.Timer _keepAlive;
@@ -31,7 +31,8 @@ public sealed class RelayControlConnection : IDisposable
         IdentityToken = identityToken;
         // The first ping goes out after 45 seconds, then every 45 seconds. The returned task is
         // discarded, so PingAsync catches its own send failures.
-        _keepAlive = new System.Threading.Timer(_ => _ = PingAsync(), null, TimeSpan.FromSeconds(45), TimeSpan.FromSeconds(45));
+        _keepAlive = new System.Threading.Timer(_ => _ = PingAsync(), null,
+            TimeSpan.FromSeconds(RelayProtocol.KeepAliveSeconds), TimeSpan.FromSeconds(RelayProtocol.KeepAliveSeconds));
     }
 
     public string SessionId { get; }
@@ -62,7 +63,8 @@ public sealed class RelayControlConnection : IDisposable
                         new MsgWriter((byte)RelayOpcode.Register).Byte(ProtocolVersion)
                             .Str(identityToken ?? string.Empty).Str(machineName).Str(ticket),
                         bindings)
-                    .Str(AppUpdate.VersionText).Int(15),
+                    .Str(AppUpdate.VersionText)
+                    .Int((int)(HostCapabilities.Mailbox | HostCapabilities.Inventory | HostCapabilities.Branding | HostCapabilities.Wake)),
                 ct).ConfigureAwait(false);
             // A close before any reply becomes IOException, and an Error frame becomes
             // RelayException.
@@ -113,7 +115,7 @@ public sealed class RelayControlConnection : IDisposable
                         message.HasMore ? message.Str() : string.Empty,
                         message.HasMore ? RelayProtocol.Sanitize(message.Str(), 8) : string.Empty,
                         message.HasMore ? message.Str() : string.Empty,
-                        message.HasMore && message.Byte() == 1 ? SessionMode.Commands : SessionMode.Screen);
+                        message.HasMore && message.Byte() == (byte)SessionMode.Commands ? SessionMode.Commands : SessionMode.Screen);
                 case RelayOpcode.ChatDelivery:
                     // A malformed envelope is dropped (ReadMail returns null) and the wait goes
                     // on.
@@ -229,7 +231,7 @@ public sealed class RelayControlConnection : IDisposable
         var query = new MsgWriter((byte)RelayOpcode.Presence).Byte(ProtocolVersion);
         // At most 50 ids go in one query, and the written count matches the truncated array. Ids
         // past the 50th are absent from the result.
-        var ids = sessionIds.Take(50).ToArray();
+        var ids = sessionIds.Take(RelayProtocol.MaxPresenceQuery).ToArray();
         query.Int(ids.Length);
         foreach (var id in ids) query.Str(id);
         await RelayProtocol.SendAsync(tunnel.Stream, query, ct).ConfigureAwait(false);
@@ -308,7 +310,7 @@ public sealed class RelayControlConnection : IDisposable
             // milliseconds. The blob is limited to 30 * 1024 = 30720. Any parse failure returns
             // null instead of throwing into the read loop.
             var sent = DateTimeOffset.FromUnixTimeMilliseconds(message.Long());
-            return new MailItem(from, sent, RelayProtocol.ReadBlob(message, 30 * 1024));
+            return new MailItem(from, sent, RelayProtocol.ReadBlob(message, ChatMailbox.MaxSealed));
         }
         catch (Exception e) when (e is InvalidDataException or EndOfStreamException or IOException or ArgumentOutOfRangeException)
         {

@@ -49,21 +49,21 @@ public static class RelayDirectory {
 
         using RelayTunnel tunnel = await RelayTunnel.OpenAsync(directory, timeout.Token)
             .ConfigureAwait(false);
-        // The request is opcode 2, the kind byte, the subject, then the machine name, which
+        // The request is the version, the kind byte, the subject, then the machine name, which
         // viewers send empty.
         await RelayProtocol.SendAsync(tunnel.Stream,
-            new MsgWriter(6).Byte(2).Byte((byte)kind)
+            new MsgWriter((byte)RelayOpcode.Locate).Byte(RelayProtocol.Version).Byte((byte)kind)
                 .Str(subject).Str(machineName),
             timeout.Token).ConfigureAwait(false);
 
         MsgReader reply = await RelayProtocol.ReceiveAsync(tunnel.Stream, timeout.Token)
             .ConfigureAwait(false) ?? throw new IOException(CalsaVik.Core.Localization.L.T("client.relay.closed"));
-        // Opcode 19 carries an error code byte and then a text.
-        if (reply.Opcode == 19) {
+        // An Error reply carries an error code byte and then a text.
+        if (reply.Opcode == (byte)RelayOpcode.Error) {
             var code = (RelayError)reply.Byte();
             throw new RelayException(code, RelayProtocol.DescribeError(code, reply.Str()));
         }
-        if (reply.Opcode != 22) {
+        if (reply.Opcode != (byte)RelayOpcode.Located) {
             throw new InvalidDataException(CalsaVik.Core.Localization.L.T("client.relay.unexpected_reply"));
         }
         // Arguments are evaluated left to right, so the reads follow wire order: session, token,

@@ -67,8 +67,8 @@ public sealed class SecureChannel : IDisposable
         // Layout: bytes 0–3 are the magic, byte 4 is the version, 5–20 are the salt and 21–36 are
         // hostNonce. ConnectAsync slices at exactly these offsets.
         var hello = new byte[4 + 1 + 16 + 16];                 // versione di protocollo, sale, nonce dell'host
-        Encoding.ASCII.GetBytes("PLKH").CopyTo(hello, 0);
-        hello[4] = 2;
+        Encoding.ASCII.GetBytes(Protocol.Magic).CopyTo(hello, 0);
+        hello[4] = Protocol.Version;
         salt.CopyTo(hello, 5);
         hostNonce.CopyTo(hello, 21);
 
@@ -106,10 +106,10 @@ public sealed class SecureChannel : IDisposable
     public static async Task<SecureChannel> ConnectAsync(Stream stream, string password, CancellationToken ct)
     {
         var hello = await ReadExactAsync(stream, 4 + 1 + 16 + 16, ct).ConfigureAwait(false);
-        if (Encoding.ASCII.GetString(hello, 0, 4) != "PLKH")
+        if (Encoding.ASCII.GetString(hello, 0, 4) != Protocol.Magic)
             throw new InvalidDataException(CalsaVik.Core.Localization.L.T("core.channel.not_a_host"));
-        if (hello[4] != 2)
-            throw new InvalidDataException(CalsaVik.Core.Localization.L.T("core.channel.protocol_mismatch", ("host", hello[4]), ("viewer", (byte)2)));
+        if (hello[4] != Protocol.Version)
+            throw new InvalidDataException(CalsaVik.Core.Localization.L.T("core.channel.protocol_mismatch", ("host", hello[4]), ("viewer", Protocol.Version)));
 
         // These offsets mirror the hello layout built in AcceptAsync.
         var salt = hello[5..21];

@@ -224,7 +224,7 @@ public sealed class SystemMonitor
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { /* volume non leggibile: saltato */ }
             // At most 26 volumes are reported.
-            if (disks.Count >= 26) break;
+            if (disks.Count >= HostMetrics.MaxDisks) break;
         }
         return disks;
     }

@@ -31,7 +31,7 @@ public static class UpdateClient
 		timeout.CancelAfter(TimeSpan.FromSeconds(20));
 		using var tunnel = await RelayTunnel.OpenAsync(directory, timeout.Token).ConfigureAwait(false);
 		await RelayProtocol.SendAsync(tunnel.Stream,
-			new MsgWriter((byte)RelayOpcode.UpdateCheck).Byte(1).Str(product)
+			new MsgWriter((byte)RelayOpcode.UpdateCheck).Byte(AppUpdate.ProtocolVersion).Str(product)
 				.Str(AppUpdate.Format(current)), timeout.Token).ConfigureAwait(false);
 		var reply = await ReadReplyAsync(tunnel.Stream, RelayOpcode.UpdateInfo, timeout.Token)
 			.ConfigureAwait(false);
@@ -56,7 +56,7 @@ public static class UpdateClient
 		timeout.CancelAfter(DownloadTimeout);
 		using var tunnel = await RelayTunnel.OpenAsync(directory, timeout.Token).ConfigureAwait(false);
 		await RelayProtocol.SendAsync(tunnel.Stream,
-			new MsgWriter((byte)RelayOpcode.UpdateDownload).Byte(1)
+			new MsgWriter((byte)RelayOpcode.UpdateDownload).Byte(AppUpdate.ProtocolVersion)
 				.Str(offer.File.Product).Str(offer.File.Sha256), timeout.Token).ConfigureAwait(false);
 		var reply = await ReadReplyAsync(tunnel.Stream, RelayOpcode.UpdateData, timeout.Token)
 			.ConfigureAwait(false);

@@ -95,7 +95,7 @@ internal static class HostBindingStore
                 pending.BindingId, pending.UserId, pending.Name, DateTimeOffset.UtcNow,
                 Convert.ToBase64String(protectedSecret)));
         }
-        while (bindings.Count > 32)
+        while (bindings.Count > RelayProtocol.MaxBindings)
             bindings.RemoveAt(0);
         Save(bindings);
     }

@@ -462,7 +462,7 @@ public class PlankHeader : Panel
         if (logo is not null) { _logo.Image = logo; Controls.Add(_logo); }
         else Controls.Add(_name = new Label
         {
-            Text = "CalsaVik!",
+            Text = Brand.Name,
             Font = PlankTheme.Font(17, FontStyle.Bold),
             ForeColor = PlankTheme.Blue,
             AutoSize = true,

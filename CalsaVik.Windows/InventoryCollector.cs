@@ -202,7 +202,7 @@ public static class InventoryCollector
                 })
                 .Where(x => x.hasIp)
                 .OrderByDescending(x => x.hasDefault)
-                .Select(x => x.card).Take(6).ToArray();
+                .Select(x => x.card).Take(HostInventory.MaxNetworks).ToArray();
         }
         catch (Exception exception) when (exception is NetworkInformationException or PlatformNotSupportedException)
         { return []; }

@@ -9,7 +9,6 @@ namespace CalsaVik.Windows;
 /// <summary>A small JPEG of the whole screen for an operator's preview request, made to fit in one letter.</summary>
 public static class ScreenPreview
 {
-    const int Limit = 28672;
     // Widest side and JPEG quality, tried in order until the image fits.
     static readonly (int Side, int Quality)[] Steps = [(1024, 50), (800, 40), (640, 35), (480, 30), (360, 25), (240, 20)];
 
@@ -37,7 +36,7 @@ public static class ScreenPreview
                     graphics.DrawImage(shot, 0, 0, small.Width, small.Height);
                 }
                 image = NativeScreen.Jpeg(small, quality);
-                if (image.Length <= Limit) break;
+                if (image.Length <= ChatMailbox.MaxPreview) break;
             }
             return (image, PreviewRefusal.Captured);
         }
