@@ -7,7 +7,7 @@ namespace CalsaVik.Host
 {
     internal sealed class HostService : ServiceBase
     {
-        public const string ServiceName_ = "CalsaVik Service";
+        public const string Name = "CalsaVik Service";
 
         private readonly System.Threading.Timer _watchdog;
         private volatile bool _stopping;
@@ -17,7 +17,7 @@ namespace CalsaVik.Host
 
         public HostService()
         {
-            ServiceName = ServiceName_;
+            ServiceName = Name;
 
             /* Ask Windows to tell us about lock/unlock, user switches and
                remote sessions: the agent has to run in whichever session

@@ -86,7 +86,7 @@ internal static class Installation
     public static int Install()
     {
         string exe = Path.Combine(Folder, ExeName);
-        using ServiceController service = new(HostService.ServiceName_);
+        using ServiceController service = new(HostService.Name);
         try
         {
             /* A reinstall replaces files the running service and its agent hold. */
@@ -120,9 +120,9 @@ internal static class Installation
         }
 
         string[] settings = ["binPath=", $"\"{exe}\" --service", "start=", "auto"];
-        int code = Run("sc.exe", ["create", HostService.ServiceName_, .. settings]);
+        int code = Run("sc.exe", ["create", HostService.Name, .. settings]);
         if (code == 1073) // already registered
-            code = Run("sc.exe", ["config", HostService.ServiceName_, .. settings]);
+            code = Run("sc.exe", ["config", HostService.Name, .. settings]);
         if (code != 0)
             return code;
         code = Run("schtasks.exe", "/Create", "/TN", TaskName, "/TR", $"\"{exe}\" --update",
