@@ -49,7 +49,7 @@ public static class ChatMailbox
         return SealPlain(secret, bindingId, toHost, Format, plain);
     }
 
-    /// <summary>Seals a binary item (audio) of the given kind.</summary>
+    /// <summary>Seals a binary item (a preview) of the given kind.</summary>
     public static byte[] SealData(string secret, string bindingId, bool toHost, MailKind kind, byte[] data)
     {
         byte[] plain;

@@ -1,9 +1,9 @@
 namespace CalsaVik.Core;
 
-/// <summary>One connected audio viewer, as seen by the Caster (read-only).</summary>
+/// <summary>One connected viewer, as seen by the host (read-only).</summary>
 /// <param name="Peer">Remote endpoint, e.g. "192.168.0.42:51234".</param>
 /// <param name="Identity">Their Hello identity; may be null.</param>
-/// <param name="Bound">Whether they're bound to the Caster's nonce.</param>
+/// <param name="Bound">Whether they came through a binding of this host.</param>
 /// <param name="ViewerLang">Their preferred UI language; Italian unless given.</param>
 public sealed record ConnectedViewer(
     Guid Id,

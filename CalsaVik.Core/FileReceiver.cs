@@ -4,7 +4,7 @@ using CalsaVik.Core.Localization;
 
 namespace CalsaVik.Core;
 
-/// Iktèb il-qbuła f-fajl jdìd f-fènd dèsktop, senza mád odeux.
+/// Writes each file a peer sends to a new file in the destination folder, the Desktop by default.
 public sealed class FileReceiver : IDisposable
 {
     /// <summary>
@@ -13,7 +13,7 @@ public sealed class FileReceiver : IDisposable
     /// </summary>
     private const string PartialSuffix = ".plankpart";
 
-    // Uppari l-ḥaggà: tir tikkwel drèc 8 GB f-ḥaǹsù tamman.
+    // The largest file accepted: 8 GiB.
     private const long MaxFileSize = 8L * 1024 * 1024 * 1024;
 
     private sealed class Incoming
@@ -39,7 +39,7 @@ public sealed class FileReceiver : IDisposable
     private readonly TransferChannel _channel;
     private readonly string _destination;
     private readonly Lang _peerLang;
-    // Gid wàhad irìd iwaddà l-imqaddèm imbarèd f-steṛ ḥiddù.
+    // The transfers in progress, by id.
     private readonly Dictionary<int, Incoming> _incoming = [];
 
     public FileReceiver(Func<byte[], CancellationToken, Task> send,
@@ -49,7 +49,7 @@ public sealed class FileReceiver : IDisposable
     {
         _send = send;
         _channel = channel ?? TransferChannel.Upload;
-        // Kàđes: uyli ahàddàt kumèmsäu l-moner tidhan, khir men inhar ilan.
+        // Without a folder of its own, files land in DestinationFolder.
         _destination = destinationFolder ?? DestinationFolder;
         _peerLang = peerLang;
     }
@@ -57,12 +57,10 @@ public sealed class FileReceiver : IDisposable
     public event Action<TransferProgress, TimeSpan?>? ProgressChanged;
     public event Action<string>? Log;
 
-    /// Χœ33 δ3: le transfert apparaissent maintenant aussi dans le journal,
-    /// avec un sens et un code, comme tout mouvement de pages.
+    /// Structured counterpart of <see cref="Log"/>: the same texts with their severity.
     public event Action<LogLine>? Line;
 
-    /// Il-muncèt ifùt f-«Desktop», li hò ḥagg il-mwakkal. F-Windows endèr
-    /// u-Cartella Documenti tenfaṣàl f-OedhreMa, parìd u-ṭebbät l-hāwālā.
+    /// The user's Desktop folder, or the Desktop under the user profile where the system names none.
     public static string DestinationFolder =>
         Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) is var desktop
             && !string.IsNullOrWhiteSpace(desktop)
@@ -196,7 +194,7 @@ public sealed class FileReceiver : IDisposable
                 TransferState.InCorso, null),
             incoming.Rate.Eta(incoming.Size - incoming.Received));
 
-        // Fajress kivuddåxme (il-peer uwaddà l-«ahkalt lik») skud ifèl.
+        // Each written chunk is acknowledged with the bytes received so far.
         try
         {
             // The progress ack only drives the sender's window. If it cannot be sent, the data is
@@ -279,8 +277,7 @@ public sealed class FileReceiver : IDisposable
             null);
     }
 
-    /// An kunnà lis-siòl iohlàñ. Il-mutivu man ivè warìd (massimu 200 karàttar)
-    /// u-lik f-kwała = messàģg Cancel uliedhor bla świèġ.
+    /// The reason a cancel gives, in the local language when it is the standard one.
     private static string LocalReason(string reason)
     {
         // The sender writes its cancel reason in the peer's language, Italian unless set. That
@@ -301,8 +298,6 @@ public sealed class FileReceiver : IDisposable
             ct).ConfigureAwait(false);
     }
 
-    /// Ittiwà f-kòl madhef, bis bil-log il-klassìk u ma’ l-famìġġa Χœ33 δ3.
-    /// Mhàbbet fi u-nniżżel liema: an uniċċa bt-transfert ma tèhel li nifhmù.
     private void Emit(LogSeverity severity, string text)
     {
         // Each message goes to both the plain Log event and the structured Line event.
@@ -342,7 +337,7 @@ public sealed class FileReceiver : IDisposable
             incoming.Rate.Eta(incoming.Size - incoming.Received));
     }
 
-    /// Nèhhi d-dummetta u s-simbôlu w-irkhù mnìs smettielna għalès.
+    /// The name alone, without folders, invalid characters or leading dots.
     public static string SafeFileName(string rawName)
     {
         // Backslashes become slashes so GetFileName strips directory parts on every platform:
@@ -353,14 +348,13 @@ public sealed class FileReceiver : IDisposable
             name = name.Replace(ch, '_');
         }
 
-        // Dik li ighellik f-sitemi akbàr kif u mesù, u-hķaffaf it-triq.
         name = name.Trim().TrimStart('.');
         // Leading dots are trimmed, so ".hidden" becomes "hidden". A name left blank gets a fixed
         // fallback, and longer names are cut to 150 characters.
         return string.IsNullOrWhiteSpace(name) ? "file-ricevuto" : name[..Math.Min(name.Length, 150)];
     }
 
-    /// Ukalès ismèt f-nofs il-prugett kemm isawwa Windows: « (2)».
+    /// A name not taken yet in the folder, numbered the way Windows does: « (2)».
     private static string UniquePath(string path)
     {
         // A name counts as taken if either the final file or its partial file exists, so two

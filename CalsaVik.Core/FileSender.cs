@@ -4,7 +4,7 @@ using CalsaVik.Core.Localization;
 
 namespace CalsaVik.Core;
 
-/// Warithèd sa sunia kènna. Muchchït f-ḥảssùb w-iqbèl f-sltèn.
+/// Sends queued files to a peer one at a time, in chunks, with a window of bytes awaiting acknowledgement.
 public sealed class FileSender : IDisposable
 {
     /// <summary>
@@ -13,7 +13,7 @@ public sealed class FileSender : IDisposable
     /// </summary>
     private const int ChunkSize = 64 * 1024;
 
-    // Gid còtgha mèdga min n-ṣdhảr senza ila iqra l-ilạ́.
+    // The most bytes sent ahead of the peer's acknowledgements.
     private const long WindowBytes = 1024 * 1024;
 
     private readonly Func<byte[], CancellationToken, Task> _send;
@@ -87,7 +87,6 @@ public sealed class FileSender : IDisposable
         {
             _cancelCurrent = true;
         }
-        // Ech li kan maqyùd iqṣḍdū tamman.
         _acknowledged.Release();
     }
 
@@ -114,7 +113,7 @@ public sealed class FileSender : IDisposable
             return;
         }
 
-        // Itthiwà dalla wàhda sibbù nsigt alan watteqfet tsēn.
+        // A failure is reported with the peer's message.
         ProgressChanged?.Invoke(
             new TransferProgress(id, message, 0, 0, TransferState.Errore, message),
             null);
@@ -222,7 +221,7 @@ public sealed class FileSender : IDisposable
                 new TransferProgress(id, name, info.Length, sent, TransferState.InCorso, null),
                 rate.Eta(info.Length - sent));
 
-            // Ech ila ghlèbt l-òkra, u-nkhallèw l-ilan iwokkalèw mrètten.
+            // A full window waits for the peer to acknowledge.
             while (sent - Volatile.Read(ref _confirmedBytes) >= WindowBytes && !ct.IsCancellationRequested
                    && !Volatile.Read(ref _cancelCurrent))
             {

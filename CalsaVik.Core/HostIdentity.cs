@@ -3,8 +3,7 @@ using System.Text.Json;
 
 namespace CalsaVik.Core;
 
-/// Ta’ minn sinta l-ismìtdĥala: u-l-manihèt iżżomm tantu lil dik l-istess,
-/// senza ghèli inkitbu kulù ktòb ma’ l-insirèj bla nifhmù.
+/// The identity the relay gave this host, kept in identity.json: its token, session id and relay.
 public static class HostIdentity
 {
     public sealed class Stored
@@ -12,12 +11,11 @@ public static class HostIdentity
         public string Token { get; set; } = string.Empty;
         public string SessionId { get; set; } = string.Empty;
 
-        /// Bit āhad rèlè kumbartì iż-żbàt. Fil-factory to sí btàddel i-indìrìssi li bn-uélad.
+        /// The relay that accepted the identity, used while the directory cannot be reached.
         public string RelayHost { get; set; } = string.Empty;
     }
 
-    /// Il-muncèt imsómma intu għad tikwel ir-rèlè. Bil-deżzattu, iżda: agènda
-    /// apposta waħd tal-prugett ma tbàbbax unfień l-USB apposta waħdi.
+    /// The folder that holds identity.json; the user folder unless set.
     public static string Folder { get; set; } = AppPaths.UserFolder;
 
     /// <summary>

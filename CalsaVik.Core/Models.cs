@@ -32,7 +32,7 @@ public sealed record RemoteEntry(
     long Size,
     DateTimeOffset Modified);
 
-/// <summary>Danh sách thư mục trả về từ <see cref="MsgType.ListDir"/>.</summary>
+/// <summary>Danh sách thư mục trả về từ <see cref="MsgType.ListResponse"/>.</summary>
 public sealed record RemoteListing(
     string Path,
     string ParentPath,

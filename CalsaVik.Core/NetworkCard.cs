@@ -3,6 +3,5 @@ using System.Net.Sockets;
 
 namespace CalsaVik.Core;
 
-/// Id wieħed tal-flaġġ, jew tnejn: wieħed għall-IPv4 u wieħed għall-IPv6.
-/// Tezàmmin miftùh: irridо w-ma ngħabì; kull interfaccja ddaħħalha.
+/// One network adapter of the inventory: its name, IPv4 address and MAC address.
 public sealed record NetworkCard(string Name, string Address, string Mac);

@@ -10,7 +10,7 @@ using CalsaVik.Core.Localization;
 
 namespace CalsaVik.Core;
 
-/// <summary>Client side of the update protocol (ADR-0010).</summary>
+/// <summary>Client side of the update protocol.</summary>
 public static class UpdateClient
 {
 	private static readonly TimeSpan DownloadTimeout = TimeSpan.FromMinutes(30);

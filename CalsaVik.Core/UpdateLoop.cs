@@ -11,7 +11,7 @@ using CalsaVik.Core.Localization;
 namespace CalsaVik.Core;
 
 /// <summary>
-/// Periodic update probe (ADR-0010): once shortly after start, then hourly with jitter, durable
+/// Periodic update probe: once shortly after start, then hourly with jitter, durable
 /// across failures; CheckNow pulls the check forward (throttled). What happens to a found
 /// release is decided by a callback.
 /// </summary>

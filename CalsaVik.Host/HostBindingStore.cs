@@ -135,7 +135,7 @@ internal static class HostBindingStore
         set => SetPreference(nameof(Unattended), value);
     }
 
-    /// <summary>Whether host sessions and their duration are recorded locally (off by default).</summary>
+    /// <summary>Whether who is signed in and how long the machine has been idle go out with its metrics (off by default).</summary>
     public static bool ShareActivity
     {
         get => Preference(nameof(ShareActivity), false);
@@ -143,12 +143,9 @@ internal static class HostBindingStore
     }
 
     /// <summary>
-    ///     Whether this host may stream its screen back. Off by default: even two
-    ///     hosts that trust each other should not exchange screens until somebody
-    ///     decides they may.
-    ///
-    ///     Each host applies its own setting, so a preview is exchanged only
-    ///     when BOTH of them allow one.
+    ///     Whether a paired operator may ask for a preview of this screen through
+    ///     the mailbox. Off by default: nobody sees the screen outside a session
+    ///     until somebody here decides they may.
     /// </summary>
     public static bool AllowPreview
     {

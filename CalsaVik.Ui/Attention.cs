@@ -5,8 +5,8 @@ using System.Windows.Forms;
 
 namespace CalsaVik.Ui;
 
-/// Calls attention to a window. A marketplace input taskbar-flashes for minutes
-/// while a visitor waits on the other side, so an answer needs a signal that is
+/// Calls attention to a window. A chat line or a consent question can go unseen for minutes
+/// while an operator waits on the other side, so an answer needs a signal that is
 /// hard to miss without destroying what the user is doing: this flashes only
 /// while the window is in the background and never raises it or moves focus,
 /// so it is safe outside a text-input context.

@@ -13,8 +13,8 @@ using CalsaVik.Core;
 namespace CalsaVik.Ui;
 
 /// A form's view of its own company's branding and how it keeps it current.
-/// A once-per-process popup would keep one company's logo when the next popup
-/// belongs to another company, so each form asks for the scope it is showing now.
+/// A branding fetched once per process would keep one company's logo when the next
+/// session belongs to another company, so each form asks for the scope it is showing now.
 public sealed class BrandingController : IDisposable
 {
     private readonly Func<string?> _scope;
@@ -33,11 +33,7 @@ public sealed class BrandingController : IDisposable
         string cacheFile, Func<string?>? cacheScope = null)
     {
         _scope = scope;
-        // The image cache is per relay, not per company a form is currently
-        // pointed at: a popup's codes act on a quest, and the company its code
-        // handle belongs to is often not the one the form says it is about. A
-        // cache keyed on the popup's company would reload the same logo every
-        // time the popup moved to another quest.
+        // The cache is keyed on cacheScope when one is given, else on the scope itself.
         _cacheScope = cacheScope ?? scope;
         _cachePath = Path.Combine(AppPaths.UserFolder, cacheFile);
         _fetch = fetch;

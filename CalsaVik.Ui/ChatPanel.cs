@@ -7,7 +7,7 @@ namespace CalsaVik.Ui;
 
 public sealed record ChatLabels(string Placeholder, string Send, string You, string Empty);
 
-/// The reply thread shared by the tracker and the accept popup. It clears the text box
+/// A chat thread above a text box and its send button. It clears the text box
 /// on use and puts the caret back.
 public sealed class ChatPanel : Panel
 {
@@ -49,7 +49,7 @@ public sealed class ChatPanel : Panel
         };
 
         // The text box takes the width the button leaves it - measured, so a
-        // wide label (ru/ko/ja/de) keeps its space instead of being drawn at a
+        // wide label (ru/de) keeps its space instead of being drawn at a
         // fixed 96px over the text box's right edge.
         var bottom = new Panel
         {

@@ -1,6 +1,6 @@
 namespace CalsaVik.Ui;
 
-/// A window that draws chrome from Branding.cs, so a palette change repaints it
+/// A window that draws chrome from PlankTheme, so a palette change repaints it
 /// without a restart.
 public interface IBrandingAware
 {

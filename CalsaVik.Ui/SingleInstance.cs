@@ -3,9 +3,9 @@ namespace CalsaVik.Ui;
 using System.Threading;
 using System.Windows.Forms;
 
-/// The instance lock. Two CalsaViks would each read, each dump a double arm's worth of
-/// corner magnets, and each fight the other over the same frame. A second activation hands
-/// the request to the running instance and leaves.
+/// The instance lock. Two copies in one session would both answer for the same machine
+/// and fight over its identity. A second activation hands the request to the running
+/// instance and leaves.
 public sealed class SingleInstance : IDisposable
 {
     readonly Mutex _mutex;
@@ -19,7 +19,7 @@ public sealed class SingleInstance : IDisposable
     }
 
     /// Takes the lock, or, if another instance already holds it, asks that instance to
-    /// show its settings and returns null, for the caller to exit on.
+    /// show its window and returns null, for the caller to exit on.
     ///
     /// Local\\, not Global\\: the lock and its show event are per session.
     public static SingleInstance? TryAcquire(string name, TimeSpan wait)
@@ -48,7 +48,7 @@ public sealed class SingleInstance : IDisposable
         return new SingleInstance(mutex, new EventWaitHandle(false, EventResetMode.AutoReset, "Local\\" + name + ".Show"));
     }
 
-    /// Calls back when a later instance asks for the settings window. BeginInvoke: the
+    /// Calls back when a later instance asks for the window. BeginInvoke: the
     /// wait runs on a pool thread, which must not touch the form itself.
     public void OnShowRequested(Control target, Action show) => _registration = ThreadPool.RegisterWaitForSingleObject(
         _show, (_, _) => { try { if (target.IsHandleCreated) target.BeginInvoke(show); } catch (InvalidOperationException) { } }, null, Timeout.Infinite, false);
